@@ -72,11 +72,12 @@ namespace Habbo {
                 }
                 // Accepts a bare hotel suffix. "co.uk" and "com.br" are kept whole, "com" matches
                 // through the c(?=om) branch, and a two-letter code such as "fi" matches on its
-                // own. The match must be followed by "/" or the end of the input.
+                // own. The match must be followed by "/" or the end of the input; only the suffix
+                // (group 1) is kept, without the "/".
                 Regex pattern = new Regex(@"((co\.|com\.|c(?=om)|)(\w{2}))(/|$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 Match matches = pattern.Match(value);
                 if (matches.Success) {
-                    _hotel = matches.Groups[0].Value;
+                    _hotel = matches.Groups[1].Value;
                 } else {
                     throw new ArgumentException("Invalid hotel");
                 }
@@ -787,7 +788,7 @@ namespace Habbo {
                 SendServer(_serverSendBuffer.ToString());
                 _serverSendBuffer = new StringBuilder();
                 OnConnected(EventArgs.Empty);
-            } else if (ConnectionType == Habbo.ConnectionType.Server) {
+            } else if (ConnectionType == Habbo.ConnectionType.Client) {
                 _connected = true;
                 OnConnected(EventArgs.Empty);
             }
