@@ -400,7 +400,7 @@ namespace Habbo {
 
         public void Connect() {
             if (IsConnected) {
-                throw new NotLoggedInException();
+                throw new AlreadyConnectedException();
             }
             if (ConnectionType == ConnectionType.Both) {
                 Listen();
@@ -424,8 +424,8 @@ namespace Habbo {
             response = Request(URL_CLIENT);
             argsMatches = responseArgsRegex.Matches(response);
             // No sw parameters usually means the client page was not served to a logged-in
-            // session. _retryLogin limits this to one login attempt; while it stays set, a repeat
-            // throws instead of looping.
+            // session: log in once more and read the page again. _retryLogin limits this to one
+            // login attempt; while it stays set, a repeat throws instead of looping.
             if (argsMatches.Count > 0) {
                 foreach (Match match in argsMatches) {
                     Hashtable args = ParseLoaderArguments(match.Groups[1].Value);
@@ -446,7 +446,10 @@ namespace Habbo {
                     throw new Exception("Could not parse loader, unknown error");
                 } else {
                     _retryLogin = true;
+                    _loggedIn = false;
                     TryLogin();
+                    ParseLoader();
+                    return;
                 }
             }
             _retryLogin = false;
@@ -673,8 +676,7 @@ namespace Habbo {
             if (matches.Success) {
                 return Convert.ToInt32(matches.Groups[1].Value);
             } else {
-                // A missing group also raises UserNonExistantException.
-                throw new UserNonExistantException();
+                throw new GroupNonexistantException();
             }
         }
         public string GetGroupById(int GroupID) {
@@ -684,7 +686,7 @@ namespace Habbo {
             if (matches.Success) {
                 return matches.Groups[1].Value;
             } else {
-                throw new UserNonExistantException();
+                throw new GroupNonexistantException();
             }
         }
         public Home GetHabboHome(string Name) {
@@ -732,9 +734,12 @@ namespace Habbo {
             if (!IsConnected) {
                 return;
             }
-            _client.Disconnect(false);
+            // A direct connection (ConnectionType.Client) has no client socket.
+            if (_client != null) {
+                _client.Disconnect(false);
+                _client.Close();
+            }
             _server.Disconnect(false);
-            _client.Close();
             _server.Close();
             _client = null;
             _server = null;
@@ -793,7 +798,7 @@ namespace Habbo {
                 OnConnected(EventArgs.Empty);
             }
             SendServer(string.Empty);
-            _server.BeginReceive(_serverReceiveBuffer, 0, _serverReceiveBuffer.Length, SocketFlags.None, new AsyncCallback(server_BeginReceive), null);
+            _server.BeginReceive(_serverReceiveBuffer, 0, _serverReceiveBuffer.Length, SocketFlags.None, new AsyncCallback(server_BeginReceive), _server);
         }
         private void client_BeginReceive(IAsyncResult ir) {
             // Disconnect nulls the sockets, so a read that completes afterwards ends here instead
@@ -822,7 +827,8 @@ namespace Habbo {
             _client.BeginReceive(_clientReceiveBuffer, 0, _clientReceiveBuffer.Length, SocketFlags.None, new AsyncCallback(client_BeginReceive), null);
         }
         private void server_BeginReceive(IAsyncResult ir) {
-            if (_server == null) {
+            // A read of a socket that Disconnect closed ends here, even once a new one is open.
+            if (_server != ir.AsyncState) {
                 return;
             }
             int bytes = _server.EndReceive(ir);
@@ -832,15 +838,13 @@ namespace Habbo {
                 Disconnect(DisconnectionSource.Server);
                 return;
             }
-            // In Both mode, server data is always passed to the client. A handler can change Data
-            // but cannot stop it.
-            if (args.Forward) {
-                OnReceivedData(args);
-            }
-            if (ConnectionType == ConnectionType.Both) {
+            // In Both mode, server data is passed to the client unless a handler clears Forward. A
+            // handler can also change Data.
+            OnReceivedData(args);
+            if (ConnectionType == ConnectionType.Both && args.Forward) {
                 SendClient(args.Data);
             }
-            _server.BeginReceive(_serverReceiveBuffer, 0, _serverReceiveBuffer.Length, SocketFlags.None, new AsyncCallback(server_BeginReceive), null);
+            _server.BeginReceive(_serverReceiveBuffer, 0, _serverReceiveBuffer.Length, SocketFlags.None, new AsyncCallback(server_BeginReceive), _server);
         }
     }
 }

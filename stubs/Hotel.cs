@@ -195,7 +195,7 @@ namespace Stubs
                         content = Encoding.UTF8.GetBytes("<html><body>" + page + "</body></html>");
                     }
                 }
-                Write(stream, "HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\n" + (cookie == null ? string.Empty : "Set-Cookie: " + cookie + "\r\n") + "\r\n");
+                Write(stream, "HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n" + (cookie == null ? string.Empty : "Set-Cookie: " + cookie + "\r\n") + "\r\n");
                 stream.Write(content, 0, content.Length);
                 stream.Flush();
             }
