@@ -22,6 +22,15 @@ public class ConnectionTests
         string next;
         return events.TryTake(out next, 10000) ? next : "nothing";
     }
+    private static Bunny ConnectDirectly(out BlockingCollection<string> events)
+    {
+        Bunny bunny = StandIn.LoggedIn("bob", "hunter2");
+        events = Watch(bunny);
+        bunny.ConnectionType = ConnectionType.Client;
+        bunny.Connect();
+        Assert.Equal("Connected", Next(events));
+        return bunny;
+    }
     private static string Read(NetworkStream stream, int length)
     {
         byte[] buffer = new byte[length];
@@ -33,11 +42,8 @@ public class ConnectionTests
     [Fact]
     public void LogoutDisconnectsAndDropsTheSession()
     {
-        Bunny bunny = StandIn.LoggedIn("bob", "hunter2");
-        BlockingCollection<string> events = Watch(bunny);
-        bunny.ConnectionType = ConnectionType.Client;
-        bunny.Connect();
-        Assert.Equal("Connected", Next(events));
+        BlockingCollection<string> events;
+        Bunny bunny = ConnectDirectly(out events);
         bunny.Logout();
         Assert.Equal("Disconnected: User", Next(events));
         Assert.False(bunny.IsLoggedIn);
@@ -47,11 +53,8 @@ public class ConnectionTests
     [Fact]
     public void DirectConnectionSendsReceivesAndDisconnects()
     {
-        Bunny bunny = StandIn.LoggedIn("bob", "hunter2");
-        BlockingCollection<string> events = Watch(bunny);
-        bunny.ConnectionType = ConnectionType.Client;
-        bunny.Connect();
-        Assert.Equal("Connected", Next(events));
+        BlockingCollection<string> events;
+        Bunny bunny = ConnectDirectly(out events);
         Assert.Throws<AlreadyConnectedException>(() => bunny.Connect());
         bunny.Send("hello");
         Assert.Equal("Server: hello", Next(events));
