@@ -323,7 +323,10 @@ namespace Habbo {
             req.AllowAutoRedirect = true;
             res = (HttpWebResponse)req.GetResponse();
             resStream = res.GetResponseStream();
-            output = Image.FromStream(resStream);
+            // An Image reads its stream for as long as it lives, so it is given a copy that stays open.
+            MemoryStream imageStream = new MemoryStream();
+            resStream.CopyTo(imageStream);
+            output = Image.FromStream(imageStream);
             resStream.Close();
             resStream.Dispose();
             res.Close();
@@ -447,8 +450,12 @@ namespace Habbo {
                 } else {
                     _retryLogin = true;
                     _loggedIn = false;
-                    TryLogin();
-                    ParseLoader();
+                    try {
+                        TryLogin();
+                        ParseLoader();
+                    } finally {
+                        _retryLogin = false;
+                    }
                     return;
                 }
             }
@@ -572,6 +579,7 @@ namespace Habbo {
             // bool.ToString gives "True" or "False", which is what is posted.
             requestParameters["bean.marketing"] = Marketing.ToString();
             requestParameters["bean.captchaResponse"] = captchaDialogue.Response;
+            captchaDialogue.Dispose();
             requestParameters["bean.termsOfServiceSelection"] = "True";
             response = Request(URL_REGISTER, PageType.HTTPS, RequestType.POST, requestParameters);
             errorMatches = errorsRegex.Matches(response);
@@ -606,6 +614,9 @@ namespace Habbo {
             // site.
             _cookies = new CookieContainer();
             _loggedIn = false;
+            // The loader values and DCR location belong to this session.
+            _clientValues = null;
+            _dcrs = string.Empty;
         }
         public string[] GetTags(string Username) {
             if (!IsLoggedIn) {
@@ -718,7 +729,7 @@ namespace Habbo {
                 if (loaderParts.Groups[4].Success && loaderParts.Groups[4].Value.Length > 0) {
                     Hashtable subargs = ParseLoaderArguments(loaderParts.Groups[4].Value);
                     foreach (string key in subargs.Keys) {
-                        output[HttpUtility.HtmlDecode(key)] = HttpUtility.HtmlDecode(subargs[key].ToString());
+                        output[key] = subargs[key];
                     }
                 }
             } else {
@@ -777,6 +788,8 @@ namespace Habbo {
         private void client_BeginAccept(IAsyncResult ir) {
             Socket listener = (Socket) ir.AsyncState;
             _client = listener.EndAccept(ir);
+            // Only one game client is taken, so the port is freed for the next Connect.
+            listener.Close();
             _clientConnected = true;
             DoConnect();
             // Client reading starts before the server connection completes. Anything forwarded

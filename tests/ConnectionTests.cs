@@ -48,6 +48,7 @@ public class ConnectionTests
         Assert.Equal("Disconnected: User", Next(events));
         Assert.False(bunny.IsLoggedIn);
         Assert.Contains("Please log in", bunny.Request(Bunny.URL_CLIENT));
+        Assert.Throws<NotLoggedInException>(() => bunny.Connect());
     }
 
     [Fact]
@@ -111,6 +112,10 @@ public class ConnectionTests
             bunny.SendClient("direct");
             Assert.Equal("direct", Read(stream, 6));
         }
+        Assert.Equal("Disconnected: Client", Next(events));
+        bunny.Connect();
+        using (new TcpClient("127.0.0.1", bunny.Port))
+            Assert.Equal("Connected", Next(events));
         Assert.Equal("Disconnected: Client", Next(events));
     }
 }
