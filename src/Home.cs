@@ -91,7 +91,7 @@ namespace Habbo
                 if (this.ID == Habbo.AccountId)
                 {
                     // The session request is sent before the save post.
-                    Habbo.Request("myhabbo/startSession/" + this.ID.ToString());
+                    Habbo.Request(Bunny.URL_HOME_EDIT_START + "/" + this.ID.ToString());
                     StringBuilder s = new StringBuilder(), w = new StringBuilder(), q = new StringBuilder();
                     foreach (HomeItem i in this._items)
                     {
@@ -134,7 +134,7 @@ namespace Habbo
                     // If nothing was modified, no post is sent.
                     if (q.Length > 0)
                     {
-                        Habbo.Request("myhabbo/save", PageType.HTTP, RequestType.POST, q.ToString(), true);
+                        Habbo.Request(Bunny.URL_HOME_EDIT_SAVE, PageType.HTTP, RequestType.POST, q.ToString(), true);
                     }
                 }
             }
@@ -158,71 +158,67 @@ namespace Habbo
         /// </summary>
         private void UpdateItems()
         {
-            List<HomeItem> i = new List<HomeItem>();
+            List<HomeItem> items = new List<HomeItem>();
 
             // For example, id="sticker-123" gives 123. If there is no such id, the ID is 0.
-            Regex idRgx = new Regex("id=\"\\w+?-(\\d+?)\"", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            Regex idRegex = new Regex("id=\"\\w+?-(\\d+?)\"", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             // A style containing characters outside this set does not match. Top, left and z then
             // stay 0.
-            Regex sRgx = new Regex("style=\"([\\w\\d;\\-:\\s]+?)\"", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            Regex styleRegex = new Regex("style=\"([\\w\\d;\\-:\\s]+?)\"", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             // Needs exactly one space after the colon. "z-index: 5" is read as "index", and "top:
             // 120px" gives 120. A bare "-" or an out-of-range number makes Convert.ToInt32 throw.
-            Regex sdRgx = new Regex("(\\w+?): ([\\-\\d]+)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            Regex declarationRegex = new Regex("(\\w+?): ([\\-\\d]+)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             // Groups are kind, name and the remaining attributes. The lookbehind skips
             // self-closing divs.
-            Regex hRgx = new Regex("<div class=\"movable (\\w+?) (\\w+?)\" (.*?)(?<!/)>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            Regex itemRegex = new Regex("<div class=\"movable (\\w+?) (\\w+?)\" (.*?)(?<!/)>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-            String sh = "";
-            MatchCollection sm;
+            String page = this.Habbo.Request(this.URI);
 
-            sh = this.Habbo.Request(this.URI);
+            MatchCollection itemMatches = itemRegex.Matches(page);
 
-            sm = hRgx.Matches(sh);
-
-            Match am;
-            MatchCollection trgmc;
-            Match imtch;
-            int imatch, ilft, ishn, iid;
-            String isty, itrgtnm, ikid;
-            HomeItemType ity;
-            foreach (System.Text.RegularExpressions.Match sgm in sm)
+            Match styleMatch;
+            MatchCollection declarations;
+            Match idMatch;
+            int top, left, zIndex, id;
+            String style, kind, name;
+            HomeItemType type;
+            foreach (Match itemMatch in itemMatches)
             {
-                // imatch carries top and ishn carries the stacking index.
-                imatch = 0;
-                ilft = 0;
-                ishn = 0;
-                iid = 0;
-                isty = "";
-                itrgtnm = sgm.Groups[1].Value;
-                ikid = sgm.Groups[2].Value;
-                ity = HomeItemType.Widget;
-                am = sRgx.Match(sgm.Groups[3].Value);
-                if (am.Success)
-                    isty = am.Groups[1].Value;
+                top = 0;
+                left = 0;
+                zIndex = 0;
+                id = 0;
+                style = "";
+                kind = itemMatch.Groups[1].Value;
+                name = itemMatch.Groups[2].Value;
+                type = HomeItemType.Widget;
+                styleMatch = styleRegex.Match(itemMatch.Groups[3].Value);
+                if (styleMatch.Success)
+                    style = styleMatch.Groups[1].Value;
 
-                imtch = idRgx.Match(sgm.Groups[3].Value);
-                if (imtch.Success)
-                    iid = Convert.ToInt32(imtch.Groups[1].Value);
+                idMatch = idRegex.Match(itemMatch.Groups[3].Value);
+                if (idMatch.Success)
+                    id = Convert.ToInt32(idMatch.Groups[1].Value);
 
-                trgmc = sdRgx.Matches(isty);
-                foreach (Match itm in trgmc)
+                declarations = declarationRegex.Matches(style);
+                foreach (Match declaration in declarations)
                 {
                     // Key names are compared case-sensitively, so "TOP" is ignored.
-                    if (itm.Groups[1].Value == "top")
-                        imatch = Convert.ToInt32(itm.Groups[2].Value);
-                    if (itm.Groups[1].Value == "left")
-                        ilft = Convert.ToInt32(itm.Groups[2].Value);
-                    if (itm.Groups[1].Value == "index")
-                        ishn = Convert.ToInt32(itm.Groups[2].Value);
+                    if (declaration.Groups[1].Value == "top")
+                        top = Convert.ToInt32(declaration.Groups[2].Value);
+                    if (declaration.Groups[1].Value == "left")
+                        left = Convert.ToInt32(declaration.Groups[2].Value);
+                    if (declaration.Groups[1].Value == "index")
+                        zIndex = Convert.ToInt32(declaration.Groups[2].Value);
                 }
                 // Any kind other than "sticker" stays a Widget.
-                if (itrgtnm == "widget")
-                    ity = HomeItemType.Widget;
-                if (itrgtnm == "sticker")
-                    ity = HomeItemType.Sticker;
-                i.Add(new HomeItem(this, ity, ikid, iid, ishn, imatch, ilft));
+                if (kind == "widget")
+                    type = HomeItemType.Widget;
+                if (kind == "sticker")
+                    type = HomeItemType.Sticker;
+                items.Add(new HomeItem(this, type, name, id, zIndex, top, left));
             }
-            this._items = i;
+            this._items = items;
         }
     }
     public class HomeItem
