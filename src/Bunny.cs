@@ -75,9 +75,9 @@ namespace Habbo {
                 // own. The match must be followed by "/" or the end of the input; only the suffix
                 // (group 1) is kept, without the "/".
                 Regex pattern = new Regex(@"((co\.|com\.|c(?=om)|)(\w{2}))(/|$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                Match matches = pattern.Match(value);
-                if (matches.Success) {
-                    _hotel = matches.Groups[1].Value;
+                Match match = pattern.Match(value);
+                if (match.Success) {
+                    _hotel = match.Groups[1].Value;
                 } else {
                     throw new ArgumentException("Invalid hotel");
                 }
@@ -348,7 +348,7 @@ namespace Habbo {
             Regex responseMessagesRegex = new Regex(@"<li>(.*?)</li>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             Regex responseCaptchaRegex = new Regex("<label for=\"bean_captcha\" class=\"registration-text\">(.*?)</label>", RegexOptions.IgnoreCase);
             Match responseMatch;
-            ArrayList errorslist = new ArrayList();
+            ArrayList errorsList = new ArrayList();
 
             if (IsLoggedIn) {
                 throw new AlreadyLoggedInException();
@@ -379,9 +379,9 @@ namespace Habbo {
                 // means failure. Only null means success.
                 MatchCollection responseMessages = responseMessagesRegex.Matches(responseMatch.Groups[0].Value);
                 foreach (Match msg in responseMessages) {
-                    errorslist.Add(msg.Groups[1].Value);
+                    errorsList.Add(msg.Groups[1].Value);
                 }
-                return (string[]) errorslist.ToArray(typeof(string));
+                return (string[]) errorsList.ToArray(typeof(string));
             } else {
                 _loggedIn = true;
                 return null;
@@ -663,19 +663,19 @@ namespace Habbo {
             // The first initView( number on the home page is taken as the account id. A page
             // without one is treated as a missing user.
             Regex accountIdRegex = new Regex(@"initView\((\d+),", RegexOptions.IgnoreCase);
-            Match matches = accountIdRegex.Match(response);
-            if (matches.Success) {
-                return Convert.ToInt32(matches.Groups[1].Value);
+            Match match = accountIdRegex.Match(response);
+            if (match.Success) {
+                return Convert.ToInt32(match.Groups[1].Value);
             } else {
                 throw new UserNonExistantException();
             }
         }
         public string GetAccountById(int AccountID) {
             string response = Request("home/" + AccountID.ToString() + "/id");
-            Regex accountIdRegex = new Regex(@"<span class=""name-text"">(.+?)</span>", RegexOptions.IgnoreCase);
-            Match matches = accountIdRegex.Match(response);
-            if (matches.Success) {
-                return matches.Groups[1].Value;
+            Regex nameRegex = new Regex(@"<span class=""name-text"">(.+?)</span>", RegexOptions.IgnoreCase);
+            Match match = nameRegex.Match(response);
+            if (match.Success) {
+                return match.Groups[1].Value;
             } else {
                 throw new UserNonExistantException();
             }
@@ -683,19 +683,19 @@ namespace Habbo {
         public int GetGroupId(string Name) {
             string response = Request("groups/" + Name);
             Regex groupIdRegex = new Regex(@"initView\((\d+),", RegexOptions.IgnoreCase);
-            Match matches = groupIdRegex.Match(response);
-            if (matches.Success) {
-                return Convert.ToInt32(matches.Groups[1].Value);
+            Match match = groupIdRegex.Match(response);
+            if (match.Success) {
+                return Convert.ToInt32(match.Groups[1].Value);
             } else {
                 throw new GroupNonexistantException();
             }
         }
         public string GetGroupById(int GroupID) {
             string response = Request("groups/" + GroupID.ToString() + "/id");
-            Regex groupIdRegex = new Regex(@"<h2 class=""page-owner"">\s*(.+?)\s*<", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            Match matches = groupIdRegex.Match(response);
-            if (matches.Success) {
-                return matches.Groups[1].Value;
+            Regex nameRegex = new Regex(@"<h2 class=""page-owner"">\s*(.+?)\s*<", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            Match match = nameRegex.Match(response);
+            if (match.Success) {
+                return match.Groups[1].Value;
             } else {
                 throw new GroupNonexistantException();
             }
@@ -719,8 +719,8 @@ namespace Habbo {
             // entity such as "&amp;", then recurses on the rest. For example "a=1;b=x&amp;y" gives
             // a=1, then b="x&y" after decoding. Group 4 is empty or fails only at the end of the
             // input.
-            Regex PARSE_REGEX = new Regex(@"(.*?)=(.*?)(.(?<=;)(?<!&.{3};)(.*)|$)", RegexOptions.Singleline);
-            Match loaderParts = PARSE_REGEX.Match(input);
+            Regex argumentsRegex = new Regex(@"(.*?)=(.*?)(.(?<=;)(?<!&.{3};)(.*)|$)", RegexOptions.Singleline);
+            Match loaderParts = argumentsRegex.Match(input);
 
             if (loaderParts.Success) {
                 output[HttpUtility.HtmlDecode(loaderParts.Groups[1].Value)] = HttpUtility.HtmlDecode(loaderParts.Groups[2].Value);
@@ -806,7 +806,7 @@ namespace Habbo {
                 SendServer(_serverSendBuffer.ToString());
                 _serverSendBuffer = new StringBuilder();
                 OnConnected(EventArgs.Empty);
-            } else if (ConnectionType == Habbo.ConnectionType.Client) {
+            } else if (ConnectionType == ConnectionType.Client) {
                 _connected = true;
                 OnConnected(EventArgs.Empty);
             }
