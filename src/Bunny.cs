@@ -326,6 +326,7 @@ namespace Habbo {
             // An Image reads its stream for as long as it lives, so it is given a copy that stays open.
             MemoryStream imageStream = new MemoryStream();
             resStream.CopyTo(imageStream);
+            imageStream.Position = 0;
             output = Image.FromStream(imageStream);
             resStream.Close();
             resStream.Dispose();
